@@ -426,7 +426,6 @@ namespace TelvoZo
 				        }
                         lorlatroROWnode.AppendChild(lorlatroFnode);
 			        }
-                    user.Close();
                     lorlatroROWSnode.AppendChild(lorlatroROWnode);
                     sid++;
 		        }
