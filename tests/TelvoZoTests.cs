@@ -65,7 +65,7 @@ public class TelvoZoTests
 		form["__CALLBACKID"] = "TelvoZo1";
 		form["__CALLBACKPARAM"] = "1";
 		var card = await (await Http.PostAsync(Site + "Default.aspx", new FormUrlEncodedContent(form))).Content.ReadAsStringAsync();
-		Assert.Matches("<h3>Петрова Анна Сергеевна</h3>", card);
+		Assert.Contains("<h3>Петрова Анна Сергеевна</h3>", card);
 		Assert.Contains("petrova@home.local", card);
 		Assert.DoesNotContain("Иванов", card);
 	}

@@ -6,7 +6,6 @@ using System.Web.UI;
 
 namespace Microsoft.SharePoint.WebPartPages
 {
-    [ParseChildren(false)]
     public class WebPartZone : Control
     {
         protected override void Render(HtmlTextWriter writer)
