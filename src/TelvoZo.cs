@@ -70,7 +70,7 @@ namespace TelvoZo
 
         public TelvoZo()
         {
-            ExportMode = WebPartExportMode.All;
+            ExportMode = WebPartExportMode.NonSensitiveData;
         }
 
         //-----------------
@@ -127,7 +127,7 @@ namespace TelvoZo
             set { _qrylogin = value; }
         }
 
-        [Personalizable(PersonalizationScope.Shared),
+        [Personalizable(PersonalizationScope.Shared, true),
          WebBrowsable(true),
          WebDisplayName("Password (required)"),
          WebDescription("Password of user (for example, 12345678)")]
