@@ -510,7 +510,6 @@ namespace TelvoZo
             try
             {
                 XsltArgumentList xslArg = new XsltArgumentList();
-                xslArg = new XsltArgumentList();
                 string[] fields = _qrykeys.Split(',');
                 for(int j = 0; j < fields.Length; j++) { xslArg.AddParam("param" + j, String.Empty, fields[j]); }
 
@@ -573,7 +572,6 @@ namespace TelvoZo
             try
             {
                 XsltArgumentList xslArg = new XsltArgumentList();
-                xslArg = new XsltArgumentList();
                 xslArg.AddParam("alxdcontactkey", String.Empty, arg);
                 xslArg.AddParam("alxdusername", String.Empty, Context.User.Identity.Name);
                 bool rst = TransformIt(out callString, doc, MapPathSecure(_xsllink2), xslArg);
