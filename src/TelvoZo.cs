@@ -42,7 +42,7 @@ namespace TelvoZo
         string _qrypass;
         int    _updatehours = 24;
 
-        string _xmllink  = @"c:\LorlatroDirectory.xml";
+        string _xmllink  = _defxmllink;
         string _xsllink  = @"c:\LorlatroTreeView.xsl";
         string _xsllink2 = @"c:\LorlatroContact.xsl";
         string _xsllink3 = @"c:\LorlatroSelect.xsl";
