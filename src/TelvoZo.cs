@@ -601,9 +601,9 @@ namespace TelvoZo
             rst = CheckProperties(out result);
             if(!rst)
             {
-                    Label lorlatroLablel = new Label();
-                    lorlatroLablel.Text = result;
-                    Controls.Add(lorlatroLablel);
+                    Label lorlatroLabel = new Label();
+                    lorlatroLabel.Text = result;
+                    Controls.Add(lorlatroLabel);
                     return;
             }
 
@@ -623,9 +623,9 @@ namespace TelvoZo
                     rst = UpdateXml(ref _lorlatroXmlDoc, out result); 
                     if (rst==false && rst2==2)
                     {        
-                        Label lorlatroLablel = new Label();
-                        lorlatroLablel.Text = result;
-                        Controls.Add(lorlatroLablel);
+                        Label lorlatroLabel = new Label();
+                        lorlatroLabel.Text = result;
+                        Controls.Add(lorlatroLabel);
                         return;
                     }
                 }
@@ -634,9 +634,9 @@ namespace TelvoZo
             rst = IsReadyXml(ref _lorlatroXmlDoc, out result);
             if (!rst)
             {
-                    Label lorlatroLablel = new Label();
-                    lorlatroLablel.Text = result;
-                    Controls.Add(lorlatroLablel);
+                    Label lorlatroLabel = new Label();
+                    lorlatroLabel.Text = result;
+                    Controls.Add(lorlatroLabel);
                     return;
             }
 
@@ -824,8 +824,8 @@ namespace TelvoZo
 
         public void RaiseCallbackEvent(string eventArgument)
         {
-            string reslt;
-            UpdateContact(_lorlatroXmlDoc, eventArgument, out reslt);
+            string result;
+            UpdateContact(_lorlatroXmlDoc, eventArgument, out result);
         }
 
 		protected override void OnPreRender(EventArgs e)
