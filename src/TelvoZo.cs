@@ -640,8 +640,8 @@ namespace TelvoZo
                     return;
             }
 
-            string string1 = "";
-            string string2 = "";
+            string error = "";
+            string errors = "";
 
             lorlatroTb = new TextBox();
             lorlatroTb.CssClass = "telvozoSearch";
@@ -655,14 +655,14 @@ namespace TelvoZo
             lorlatroDdl.Attributes.Add("onchange", "javascript:InvokeMethod(this.options[this.selectedIndex].value,'')");
             lorlatroDdl.Attributes.Add("onclick", "javascript:InvokeMethod(this.options[this.selectedIndex].value,'')");
             
-            rst = UpdateDropDownList(_lorlatroXmlDoc, ref lorlatroDdl, out string1);
-            if (!rst) string2 = string1;
+            rst = UpdateDropDownList(_lorlatroXmlDoc, ref lorlatroDdl, out error);
+            if (!rst) errors = error;
 
             lorlatroTv = new TreeView();
             lorlatroTv.CssClass = "telvozoTreeView";
             lorlatroTv.EnableClientScript = true;
-            rst = UpdateTreeView(_lorlatroXmlDoc, ref lorlatroTv, out string1);
-            if (!rst) string2 = string2 + "</br>" + string1;
+            rst = UpdateTreeView(_lorlatroXmlDoc, ref lorlatroTv, out error);
+            if (!rst) errors = errors + "</br>" + error;
             
             lorlatroP = new Panel();
             lorlatroP.CssClass = "telvozoPanel";
@@ -672,8 +672,8 @@ namespace TelvoZo
             
             if (Page!=null && Page.IsCallback==false)
             {
-                rst = UpdateContact(_lorlatroXmlDoc, "0", out string1);
-                if (!rst) string2 = string2 + "</br>" + string1;
+                rst = UpdateContact(_lorlatroXmlDoc, "0", out error);
+                if (!rst) errors = errors + "</br>" + error;
             }
 
             TableRow lorlatroTr;
@@ -758,11 +758,11 @@ namespace TelvoZo
             lorlatroTc.Text = result;
             lorlatroTr.Cells.Add(lorlatroTc);
             lorlatroTable.Rows.Add(lorlatroTr);
-            if(string2.Length!=0)
+            if(errors.Length!=0)
             {
                 lorlatroTr = new TableRow(); 
                 lorlatroTc = new TableCell(); lorlatroTc.ColumnSpan = 3; 
-                lorlatroTc.Text = string2;
+                lorlatroTc.Text = errors;
                 lorlatroTr.Cells.Add(lorlatroTc);
                 lorlatroTable.Rows.Add(lorlatroTr);
             }
