@@ -281,11 +281,11 @@ namespace TelvoZo
             return true;
         }
 
-        bool TransformIt(out string result, XmlDocument doc, string xsllink_tmp, XsltArgumentList xslArg )
+        bool TransformIt(out string result, XmlDocument doc, string xslpath, XsltArgumentList xslArg )
         {
             XmlDocument xslDoc = new XmlDocument();
             xslDoc.XmlResolver = null;
-            xslDoc.Load(xsllink_tmp); 
+            xslDoc.Load(xslpath); 
 
             XsltSettings xslSettings = new XsltSettings();
             xslSettings.EnableDocumentFunction = true;
@@ -296,11 +296,11 @@ namespace TelvoZo
             XslCompiledTransform xslt = new XslCompiledTransform();
             xslt.Load(new XmlNodeReader(xslDoc), xslSettings, xmlUrlResolver); 
 
-            StringWriter treeStringWriter = new StringWriter();
-            xslt.Transform(new XmlNodeReader(doc), xslArg, treeStringWriter);
+            StringWriter resultWriter = new StringWriter();
+            xslt.Transform(new XmlNodeReader(doc), xslArg, resultWriter);
 
-            result = treeStringWriter.ToString();
-            treeStringWriter.Close();
+            result = resultWriter.ToString();
+            resultWriter.Close();
 
             return true;
         }
