@@ -472,14 +472,14 @@ namespace TelvoZo
         {
             result = "";
 
-            string treeString;
+            string listString;
             bool rst;
             try
             {
-                rst = TransformIt(out treeString, doc, MapPathSecure(_xsllink3), null);
+                rst = TransformIt(out listString, doc, MapPathSecure(_xsllink3), null);
                 if (rst==false)
                 { result="XSL transform for DropDownList is failed."; return false; }
-                if (treeString.Length==0)
+                if (listString.Length==0)
                 { result="Result of XSL transform for DropDownList is empty."; return false; }
             }
             catch(Exception e)
@@ -489,7 +489,7 @@ namespace TelvoZo
             {
                 XmlDataSource xmlSource = new XmlDataSource();
                 xmlSource.EnableCaching = false;
-                xmlSource.Data = treeString;
+                xmlSource.Data = listString;
                 control.DataSource = xmlSource;
                 control.DataTextField = "text";
                 control.DataValueField = "value";
