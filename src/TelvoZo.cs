@@ -410,9 +410,9 @@ namespace TelvoZo
 		        int sid = 0;
                 XmlAttribute id;
                 XmlNode lorlatroROWnode;
-		        foreach (SearchResult result2 in allUsers)
+		        foreach (SearchResult searchResult in allUsers)
 		        {
-			        DirectoryEntry user = result2.GetDirectoryEntry();
+			        DirectoryEntry user = searchResult.GetDirectoryEntry();
                     lorlatroROWnode = doc.CreateNode(XmlNodeType.Element, "LorlatroRow", null);
                     id = doc.CreateAttribute("id"); id.Value = sid.ToString(); lorlatroROWnode.Attributes.Append(id);
 
