@@ -1,4 +1,4 @@
-// The web part's jobs, through the example site that ./run.sh test starts: http://127.0.0.1:8080/ and the
+// What the web part does, tried through the example site that ./run.sh test starts: http://127.0.0.1:8080/ and the
 // Active Directory stand-in. A test that needs other settings writes its own page into web/ (ignored by git).
 using System;
 using System.IO;
